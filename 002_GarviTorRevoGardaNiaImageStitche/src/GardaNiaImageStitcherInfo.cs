@@ -1,0 +1,25 @@
+using System;
+namespace GarviTor.Revo.GardaNia.ImageStitcher
+{
+    /// <summary>
+    /// Static holder for the tool's display name, so every part of the application reads the same
+    /// title from one place.
+    /// </summary>
+    public static class GardaNiaImageStitcherInfo
+    {
+        #region Public Properties
+        #region Public Properties : Static
+        #region Public Properties : Static : ToolTitle
+        #region Public Properties : Static : ToolTitle : String
+        /// <summary>
+        /// Returns a fixed literal on every call, so changing this string renames the tool
+        /// everywhere it is shown.
+        /// </summary>
+        public static string ToolTitle
+        { get { return "GardaNia Image Stitcher"; } }
+        #endregion Public Properties : Static : ToolTitle : String
+        #endregion Public Properties : Static : ToolTitle
+        #endregion Public Properties : Static
+        #endregion Public Properties
+    }
+}

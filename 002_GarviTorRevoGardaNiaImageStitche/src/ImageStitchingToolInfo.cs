@@ -1,0 +1,19 @@
+using GarviTor.Licensing.Utilities;
+
+namespace GarviTor.Revo.GardaNia.ImageStitcher
+{
+    /// <summary>
+    /// Identifies the stitcher to the licensing layer; its ApplicationTitle also names the folder
+    /// that holds the last used options file.
+    /// </summary>
+    public class ImageStitchingToolInfo : ApplicationLicenceInfo
+    {
+        public ImageStitchingToolInfo() { }
+
+        public override string ApplicationTitle => "GardaNia Image Stitcher";
+
+        public override GarviTor.Licensing.Utilities.WibuLicensing.Product WibuProduct => GarviTor.Licensing.Utilities.WibuLicensing.Product.GardaNiaRevoQuestImageStitcher;
+
+        public override GarviTor.Licensing.Utilities.VelnonorLicensing.ProductDescription VelnonorProductDescription => GarviTor.Licensing.Utilities.VelnonorLicensing.GetLatestSceneProductDescription();
+    }
+}

@@ -12,8 +12,10 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
 
         public override string ApplicationTitle => "GardaNia Image Stitcher";
 
+        public override string LicenceFeatureName => "gardania";
+
         public override GarviTor.Licensing.Utilities.WibuLicensing.Product WibuProduct => GarviTor.Licensing.Utilities.WibuLicensing.Product.GardaNiaRevoQuestImageStitcher;
 
-        public override GarviTor.Licensing.Utilities.VelnonorLicensing.ProductDescription VelnonorProductDescription => GarviTor.Licensing.Utilities.VelnonorLicensing.GetLatestSceneProductDescription();
+        public override GarviTor.Licensing.Utilities.FaroLicensing.ProductDescription FaroProductDescription => GarviTor.Licensing.Utilities.FaroLicensing.GetLatestSceneProductDescription();
     }
 }

@@ -46,6 +46,12 @@ namespace GarviTor.Revo.GardaNia
 
         #region ApplicationLicenceInfo Implementation
 
+        public override string LicenceFeatureName {
+
+            get { return "gardania"; }
+
+        }
+
         public override WibuLicensing.Product WibuProduct {
 
             get { return WibuLicensing.Product.GardaNiaIVSuite; }

@@ -73,6 +73,24 @@ namespace GarviTor.Licensing.Utilities
         /// </summary>
         public abstract WibuLicensing.Product WibuProduct { get; }
 
+        /// <summary>Wibu products of which any one valid licence is enough.</summary>
+        public virtual System.Collections.Generic.List<WibuLicensing.Product> WibuProductSetNeedJustOneValid
+        {
+            get
+            {
+                return new System.Collections.Generic.List<WibuLicensing.Product>() { WibuProduct };
+            }
+        }
+
+        /// <summary>The Faro product whose licence the application relates to, if any.</summary>
+        public virtual FaroLicensing.ProductDescription FaroProductDescription
+        {
+            get
+            {
+                return null;
+            }
+        }
+
         #endregion
 
         public virtual string ApplicationTitle

@@ -1444,7 +1444,7 @@ namespace GarviTor.Licensing.Utilities
             {
                 LicenceVersionInformation testLicenceVersion = CreateLicenceVersionFormat(formatVersion);
                 if (CanLicenceFormatVersionBeSetFromHostIDFile(testLicenceVersion, out errorMessage))
-                    return true;
+                    return string.IsNullOrEmpty(errorMessage);
                 else
                 {
                     // A uuid file that exists but is unreadable or invalid stops the search

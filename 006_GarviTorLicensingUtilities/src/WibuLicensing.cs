@@ -54,6 +54,11 @@ namespace GarviTor.Licensing.Utilities
             VoxelChangeMap_Connect=9109,
             ZebBpImageAligner_Locate_Connect=9110,
             ZebBpImageAligner_Discovery_Connect=9111,
+
+            // GardaNia
+            GardaNiaIVSuite,
+            GardaNiaImageMatching,
+            GardaNiaRevoQuestImageStitcher,
         };
 
         /// <summary>

@@ -139,7 +139,7 @@ namespace GarviTor.NCTechUtilities
 			}
 
 			// Try to find at least one 'matched' file line and one header line
-			if (!TextFileUtilities.ContainsHeaderLine(filePath, s_FileHeaderLine, "camera GPS", ref errorMessage))
+			if (!TextFileUtilities.ContainsHeaderLine(filePath, s_FileHeaderLine, "camera GPS", out errorMessage))
 			{
 				return false;
 			}

@@ -128,7 +128,7 @@ namespace GarviTor.NCTechUtilities
 					if (imageScannerTime >= revoTimes.First() && imageScannerTime <= revoTimes.Last())
 					{
 						// Find the ring/site point that matches this position
-						Interpolation.FindInterpolationPointInSortedArray(revoTimes, imageScannerTime, ref matchedIndex, ref matchedFraction, ref firstImageMatchedIndex);
+						Interpolation.FindInterpolationPointInSortedArray(revoTimes, imageScannerTime, out matchedIndex, out matchedFraction, ref firstImageMatchedIndex);
 						matchedRPHData.Add(RevoTrajectoryRPHPoint.CreateFromInterpolation(imageScannerTime, revoTrajectoryPoints, matchedIndex, matchedFraction));
 
 						// The other elements are the camera location
@@ -206,7 +206,7 @@ namespace GarviTor.NCTechUtilities
 
 			// Try to find at least one image list line and one header line
 			var validHeaders = new List<string> { s_FileHeaderLineV1, s_FileHeaderLineV2, s_FileHeaderLineV3 };
-			if (!TextFileUtilities.ContainsHeaderLine(filePath, validHeaders, "image list", ref errorMessage))
+			if (!TextFileUtilities.ContainsHeaderLine(filePath, validHeaders, "image list", out errorMessage))
 			{
 				return false;
 			}

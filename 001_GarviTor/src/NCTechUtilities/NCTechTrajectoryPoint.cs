@@ -157,7 +157,7 @@ namespace GarviTor.NCTechUtilities
 			}
 
 			// Try to find at least one 'matched' file line and one header line
-			if (!TextFileUtilities.ContainsHeaderLine(filePath, s_FileHeaderLine, "camera trajectory", ref errorMessage))
+			if (!TextFileUtilities.ContainsHeaderLine(filePath, s_FileHeaderLine, "camera trajectory", out errorMessage))
 			{
 				return false;
 			}

@@ -18,7 +18,7 @@ namespace GarviTor.Revo.GardaNia.Licensing
         /// reading s_GardaNiaFeatureName here works even though it is declared later in the
         /// class.
         /// </summary>
-        private static readonly LicensedFeature s_GardaNiaFeatureInfo = new LicensedFeature(s_GardaNiaFeatureName, GardaNiaInfo.ApplicationTitle, "");
+        private static readonly LicensedFeature s_GardaNiaFeatureInfo = new LicensedFeature(s_GardaNiaFeatureName, new GardaNiaInfo().ApplicationTitle, "");
 
         private FlexeraUtilities m_FlexeraLicensor;
 
@@ -36,7 +36,7 @@ namespace GarviTor.Revo.GardaNia.Licensing
         {
             // Replaces the licensor, so any folder set through the Set methods is lost and must be
             // applied again after a reset.
-            m_FlexeraLicensor = new FlexeraUtilities(new LicensingType(LicensingType.FNOServerTypes.GarviTorFNOServer, LicensingType.SecureAnchoringTypes.Service, false));
+            m_FlexeraLicensor = new FlexeraUtilities(new LicensingType(LicensingType.FNOServerTypes.Production, LicensingType.SecureAnchoringTypes.Reduced, false));
         }
 
         public void SetLicenceFolderFromFileIfExists()

@@ -66,7 +66,7 @@ namespace GarviTor.Revo.DataProcessing
 			var encoderY = Math.Round(double.Parse(lineElements[5]), 4);
 			var encoderX_2 = Math.Pow(encoderX, 2);
 			var encoderY_2 = Math.Pow(encoderY, 2);
-			this.Angle = GarviTor.Maths.Quaternions.QuaternionConversions.RollFromQuaternions(encoderX, encoderY, 0, 0,
+			this.Angle = RevoTrajectoryRPHPoint.RollFromQuaternions(encoderX, encoderY, 0, 0,
 				encoderX_2, encoderY_2, 0, 0);
 		}
 

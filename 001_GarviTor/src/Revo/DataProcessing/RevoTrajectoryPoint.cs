@@ -167,8 +167,12 @@ namespace GarviTor.Revo.DataProcessing
             double interpPitch = Interpolation.InterpolatePlusMinus180Angle(originalPoints.Select(p => p.Pitch).ToArray(), indexOfLowerValue, interpolationScalor);
             double interpHeading = Interpolation.InterpolatePlusMinus180Angle(originalPoints.Select(p => p.Heading).ToArray(), indexOfLowerValue, interpolationScalor);
 
-            // Quaternions are set to zero, so interpolated points carry only position and angles.
-            return new RevoTrajectoryRPHPoint(time, interpX, interpY, interpZ, 0, 0, 0, 0, interpRoll, interpPitch, interpHeading);
+            // Quaternions are interpolated too, so the orientation at the point can rotate a lever arm.
+            var interpRotation = System.Numerics.Quaternion.Slerp(
+                new System.Numerics.Quaternion((float)lowerValue.QX, (float)lowerValue.QY, (float)lowerValue.QZ, (float)lowerValue.QW),
+                new System.Numerics.Quaternion((float)upperValue.QX, (float)upperValue.QY, (float)upperValue.QZ, (float)upperValue.QW),
+                (float)interpolationScalor);
+            return new RevoTrajectoryRPHPoint(time, interpX, interpY, interpZ, interpRotation.W, interpRotation.X, interpRotation.Y, interpRotation.Z, interpRoll, interpPitch, interpHeading);
         }
 
         #endregion Class Definitions and Constructors
@@ -189,11 +193,15 @@ namespace GarviTor.Revo.DataProcessing
         {
             SetRPHFromQuaternions(flipHeading);
         }
+        /// <summary>
+        /// The rotation applied to every point read, 20 degrees about Y.
+        /// </summary>
+        public static System.Numerics.Quaternion HorizonRotation { get; } = System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, (float)Trig.DegreeToRadian(20));
         private void SetRPHFromQuaternions(bool flipHeading) 
         {
             // fix to correct revo bias - was added in rc2
             // for reference orientation in sick data, take the quaternion of the top rung of the ladder
-            System.Numerics.Quaternion sickData = System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, (float)Trig.DegreeToRadian(20));
+            System.Numerics.Quaternion sickData = HorizonRotation;
             var pozyxQuaternion = new MathNet.Spatial.Euclidean.Quaternion(sickData.W, sickData.X, sickData.Y, sickData.Z);
             // n.b. order of multiplication can be a factor, pre- or postrotation - these two options and inverse quaternions are all possible solutions
             MathNet.Spatial.Euclidean.Quaternion rotationQuaternions = new MathNet.Spatial.Euclidean.Quaternion(QW, QX, QY, QZ) * pozyxQuaternion;

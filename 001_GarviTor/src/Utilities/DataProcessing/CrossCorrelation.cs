@@ -9,9 +9,10 @@ namespace GarviTor.Utilities.DataProcessing
         /// <summary>
         /// Slides the shorter signal across the longer one, requiring at least minimumPointsToMatch
         /// overlapping samples, and takes the lag with the highest Pearson correlation. The delay
-        /// is signed relative to the alignment of the two starts.
+        /// is signed relative to the alignment of the two starts. Lags beyond plus or minus
+        /// maximumLag are not searched.
         /// </summary>
-        public static bool FindDelay(double[] signal1, double[] signal2, out int delay, out double percentageMatch, out string errorMessage, int minimumPointsToMatch = 1000)
+        public static bool FindDelay(double[] signal1, double[] signal2, out int delay, out double percentageMatch, out string errorMessage, int minimumPointsToMatch = 1000, int maximumLag = int.MaxValue)
         {
             errorMessage = string.Empty;
             delay = 0;
@@ -65,6 +66,12 @@ namespace GarviTor.Utilities.DataProcessing
 
             for (int counter = 0; counter < ready; counter++)
             {
+                if (!IsLagSearched(correlationArrayIndex, ready, maximumLag))
+                {
+                    correlationsArray[correlationArrayIndex++] = double.NegativeInfinity;
+                    desiredComparatorLength++;
+                    continue;
+                }
                 // delay zero at top of indices
                 signalComparator = new double[desiredComparatorLength];
                 signalTarget = new double[desiredComparatorLength];
@@ -93,6 +100,11 @@ namespace GarviTor.Utilities.DataProcessing
                 signalComparator = new double[longSignal.Length]; // comparator is this during build
                 for (int counter = 0; counter < numberNotWrapping; counter++)
                 {
+                    if (!IsLagSearched(correlationArrayIndex, ready, maximumLag))
+                    {
+                        correlationsArray[correlationArrayIndex++] = double.NegativeInfinity;
+                        continue;
+                    }
                     // Copies longSignal.Length items out of the shorter array, which exceeds its
                     // bounds whenever the lengths differ.
                     Array.Copy(shortSignal, counter, signalComparator, 0, longSignal.Length);
@@ -105,6 +117,12 @@ namespace GarviTor.Utilities.DataProcessing
 
             for (int counter = 0; counter < ready; counter++)
             {
+                if (!IsLagSearched(correlationArrayIndex, ready, maximumLag))
+                {
+                    correlationsArray[correlationArrayIndex++] = double.NegativeInfinity;
+                    desiredComparatorLength--;
+                    continue;
+                }
                 // delay zero at top of indices
                 signalComparator = new double[desiredComparatorLength];
                 signalTarget = new double[desiredComparatorLength];
@@ -128,6 +146,14 @@ namespace GarviTor.Utilities.DataProcessing
                 delay = -delay;
             }
             return true;
+        }
+
+        /// <summary>
+        /// The lag at a position of the correlations array is that position less the pre-roll count.
+        /// </summary>
+        private static bool IsLagSearched(int correlationArrayIndex, int ready, int maximumLag)
+        {
+            return Math.Abs(correlationArrayIndex - ready) <= maximumLag;
         }
     }
 }

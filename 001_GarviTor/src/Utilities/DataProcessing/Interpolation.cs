@@ -89,6 +89,36 @@ namespace GarviTor.Utilities.DataProcessing
             int newPointsRequired = (int)Math.Floor((inputData.Length * outputRate / inputRate));
             return LinearInterpolateY(inputData, newPointsRequired, out outputData, out errorMessage);
         }
+        /// <summary>
+        /// Resamples y(x) onto x values that run from the first x in fixed steps up to the last x,
+        /// by linear interpolation. x must be ascending.
+        /// </summary>
+        public static bool ResampleOnFixedX(IEnumerable<double> inputXData, IEnumerable<double> inputYData, double step,
+            out double[] regularXData, out double[] regularYData, out string errorMessage)
+        {
+            regularXData = null;
+            regularYData = null;
+            if (step <= 0)
+            {
+                errorMessage = "Invalid step for resampling.";
+                return false;
+            }
+            var x = inputXData?.ToArray();
+            var y = inputYData?.ToArray();
+            if (x != null && y != null && x.Length != y.Length)
+            {
+                errorMessage = "Mismatch in data sizes for resampling.";
+                return false;
+            }
+            IEnumerable<double> outputYData;
+            var pointsInOutput = x == null || x.Length == 0 ? 0 : (int)Math.Floor((x.Last() - x.First()) / step) + 1;
+            var outputXData = Enumerable.Range(0, pointsInOutput).Select(i => x.First() + i * step).ToArray();
+            if (!LinearInterpolateXY(x, y, outputXData, out outputYData, out errorMessage))
+                return false;
+            regularXData = outputXData;
+            regularYData = outputYData.ToArray();
+            return true;
+        }
         #region Plain Interpolations
         /// <summary>
         /// A scalor of 0 gives lowerValue and 1 gives upperValue. Values outside 0..1 extrapolate.

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -11,6 +12,14 @@ namespace GarviTor.Utilities.FileHandling
         /// </summary>
         public static bool ContainsHeaderLine(string filePath, string headerLine, string fileIdentifyingText, out string errorMessage)
         {
+            return ContainsHeaderLine(filePath, new[] { headerLine }, fileIdentifyingText, out errorMessage);
+        }
+
+        /// <summary>
+        /// As above, where the first line may hold any of the accepted header lines.
+        /// </summary>
+        public static bool ContainsHeaderLine(string filePath, IEnumerable<string> headerLines, string fileIdentifyingText, out string errorMessage)
+        {
             errorMessage = string.Empty;
             // The trimmed result is discarded, so the name is used untrimmed in messages.
             fileIdentifyingText.Trim();
@@ -21,7 +30,7 @@ namespace GarviTor.Utilities.FileHandling
                     // An empty file gives a null header here, which the catch-all turns into an
                     // error message instead of a throw.
                     string header = File.ReadLines(filePath).FirstOrDefault();
-                    if (!header.Contains(headerLine))
+                    if (!headerLines.Any(headerLine => header.Contains(headerLine)))
                     {
                         errorMessage = $"The {fileIdentifyingText} file header is not the correct format.";
                         return false;

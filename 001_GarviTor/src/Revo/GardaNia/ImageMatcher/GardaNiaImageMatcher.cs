@@ -7,7 +7,6 @@ using GarviTor.Spatial;
 using System.Numerics;
 using GarviTor.DotSpatial.Utilities;
 using GarviTor.DotSpatial.Utilities.Projections;
-using GarviTor.General.ApplicationSpecific;
 using GarviTor.Licensing.Utilities;
 using GarviTor.NCTechUtilities;
 using GarviTor.OrbitUtilities;
@@ -16,13 +15,11 @@ using GarviTor.Revo.GardaNia.ImageMatcher.Calibration;
 using GarviTor.Revo.GardaNia.Settings;
 using GarviTor.SurveyFileUtilities;
 using GarviTor.Utilities.DataProcessing;
-using GarviTor.ZEB.DataProcessing.ZebFiles;
 using CrossCorrelation = GarviTor.Utilities.DataProcessing.CrossCorrelation;
-using GarviTor.ZEB.Files;
 
 namespace GarviTor.Revo.GardaNia.ImageMatcher
 {
-	public class GardaNiaImageMatcher : LicensedConsole
+	public partial class GardaNiaImageMatcher : LicensedConsole
 	{
 		private const string s_RevoTrajectoryFileName = @"results_traj.txt";
 		private const string s_DefaultStitchOutputFolderName = @"Output";
@@ -155,8 +152,8 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			    && !NCTechImageList.GetDefaultFile(imageFolder, ref imageListFile, out errorMessage))
 				return false;
 			RevoTrajectoryRPHPoint[] revoTrajectoryPoints;
-			if (!RevoTrajectoryRPHPoint.CreateFromFileForHorizon(revoTrajectoryFile, true, out revoTrajectoryPoints,
-				out errorMessage)) return false;
+			if (!RevoTrajectoryRPHPoint.CreateFromFile(revoTrajectoryFile, out revoTrajectoryPoints,
+				out errorMessage, true)) return false;
 			double[] deltaRevoHeadings;
 			if (!RevoTrajectoryRPHPoint.CreateDeltaHeading(revoTrajectoryPoints.Select(x => x.Heading).ToArray(), out deltaRevoHeadings, out errorMessage)) return false;
 			var sortedRevoRPHTimes = revoTrajectoryPoints.Select(x => x.TimeStamp).ToArray();
@@ -413,7 +410,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 		{
 			errorMessage = "";
 			RevoTrajectoryRPHPoint[] revoTrajectoryPoints;
-			if (!RevoTrajectoryRPHPoint.CreateFromHorizonFile(revoTrajectoryFile, out revoTrajectoryPoints, out errorMessage))
+			if (!RevoTrajectoryRPHPoint.CreateFromFile(revoTrajectoryFile, out revoTrajectoryPoints, out errorMessage))
 				return false;
 			// When there is no usable encoder file, only the roll, pitch and heading file is
 			// written, next to the trajectory.

@@ -10,6 +10,8 @@ public class ImageMatchingToolInfo : ApplicationLicenceInfo
 {
     public override string ApplicationTitle => "GardaNia Image Matcher";
 
+    public override string LicenceFeatureName => "gardania";
+
     public override WibuLicensing.Product WibuProduct => WibuLicensing.Product.GardaNiaImageMatching;
 
     public override FaroLicensing.ProductDescription FaroProductDescription => FaroLicensing.GetLatestSceneProductDescription();

@@ -10,6 +10,7 @@
  */
 #include <dirent.h>
 #include <errno.h>
+#include <math.h>
 #include <stdbool.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -197,13 +198,13 @@ static void ImageBaseName(NCTechClass *instance, char **fields, char *baseName)
 {
     if (instance->namingConvention == NAMING_UTC_TIME)
     {
-        double frameTime = atof(fields[0]);
-        time_t seconds = (time_t)frameTime;
+        long long milliseconds = llround(atof(fields[0]) * 1000);
+        time_t seconds = (time_t)(milliseconds / 1000);
         struct tm utc;
         gmtime_r(&seconds, &utc);
         char timeText[64];
         strftime(timeText, sizeof(timeText), "%Y%m%d-%H%M%S", &utc);
-        snprintf(baseName, MAX_PATH_LENGTH, "%s-%03d", timeText, (int)((frameTime - (double)seconds) * 1000));
+        snprintf(baseName, MAX_PATH_LENGTH, "%s-%03d", timeText, (int)(milliseconds % 1000));
     }
     else
     {

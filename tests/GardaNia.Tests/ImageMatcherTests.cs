@@ -14,6 +14,7 @@ using Xunit;
 
 namespace GardaNia.Tests
 {
+    [Collection("Machine")]
     public class ImageMatcherTests
     {
         private static CalibrationInfo TestCalibration() => new CalibrationInfo
@@ -33,13 +34,13 @@ namespace GardaNia.Tests
         }
 
         /// <summary>Image times on the scanner clock, as the CSV holds them, against the times they were taken.</summary>
-        internal static void AssertOffsetRecovered(string csvFile)
+        internal static void AssertOffsetRecovered(string csvFile, int[] frames)
         {
             var rows = CaptureData.ReadCsv(csvFile);
-            Assert.Equal(CaptureData.ImageCount, rows.Length);
+            Assert.Equal(frames.Length, rows.Length);
             for (var i = 0; i < rows.Length; i++)
             {
-                var expected = CaptureData.ScannerStart + CaptureData.FirstImageAfterScanner + i;
+                var expected = CaptureData.ScannerStart + CaptureData.FirstImageAfterScanner + frames[i];
                 Assert.InRange(CaptureData.Number(rows[i][2]) - expected, -0.025, 0.025);
             }
         }
@@ -56,7 +57,7 @@ namespace GardaNia.Tests
             foreach (var output in new[] { "orbit_import_scanner.csv", "orbit_import_camera.csv", "roll_pitch_heading.csv",
                 "survey_atImages.txt", "camera_GPS_UTM.txt", "survey_allGPS.txt" })
                 Assert.True(File.Exists(Path.Combine(folder, output)), output);
-            AssertOffsetRecovered(Path.Combine(folder, "orbit_import_scanner.csv"));
+            AssertOffsetRecovered(Path.Combine(folder, "orbit_import_scanner.csv"), Enumerable.Range(0, CaptureData.ImageCount).ToArray());
             var scanner = CaptureData.ReadCsv(Path.Combine(folder, "orbit_import_scanner.csv"));
             var camera = CaptureData.ReadCsv(Path.Combine(folder, "orbit_import_camera.csv"));
             for (var i = 0; i < scanner.Length; i++)

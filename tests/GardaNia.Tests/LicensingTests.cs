@@ -11,6 +11,7 @@ using Xunit;
 
 namespace GardaNia.Tests
 {
+    [Collection("Machine")]
     public class LicensingTests
     {
         /// <summary>The suite's licence info, allowed to create a host ID.</summary>
@@ -91,7 +92,7 @@ namespace GardaNia.Tests
         [Fact]
         public void LicenceFolderIsStoredAndRestored()
         {
-            using var restored = new RestoredPaths(RestoredPaths.UserSetLicenceFolderFile);
+            using var restored = new RestoredPaths(RestoredPaths.UserInfoFolder);
             var folder = TempFolder.Create();
             new FlexeraFeatureLicenceHandler(new GardaNiaInfo()).SetAndStoreLicenceFolder(folder);
             var handler = new FlexeraFeatureLicenceHandler(new GardaNiaInfo());

@@ -16,7 +16,7 @@ namespace GarviTor.Revo.GardaNia
         {
             // Passes the application's shared button style so every message box looks the same;
             // the type picks information, warning or error.
-            GarviTor.WPF.Dialogues.InformationDialogue.Show(message, title, type, GardaNiaWPFInfo.MessageButtonStyle);
+            GarviTor.WPF.Dialogues.InformationDialogue.Show(message, title, (DialogueServices.MessageType)type, GardaNiaWPFInfo.MessageButtonStyle);
         }
     }
 }

@@ -277,5 +277,16 @@ namespace GardaNia.Tests
             Assert.Equal("Unknown coordinate system zone (WGS1984UTMZone61N).", errorMessage);
             Assert.False(Projecting.ProjectFromLatLonAlt(points, "Mercator", "WGS1984UTMZone30N", out _, out errorMessage));
         }
+
+        [Fact]
+        public void EveryOfferedProjectionProjects()
+        {
+            var points = new DotSpatial3DPointSet(new[] { new GeoLLADataPoint(-33.9, 18.4, 10) });
+            var zones = Projecting.CoordinateSystems.SelectMany(system => Projecting.CoordinateSystemZones(system).Select(zone => (system, zone))).ToList();
+            Assert.Equal(120, zones.Count);
+            foreach (var (system, zone) in zones)
+                Assert.True(Projecting.ProjectFromLatLonAlt(points, system, zone, out _, out var errorMessage), errorMessage);
+            Assert.Empty(Projecting.CoordinateSystemZones("Mercator"));
+        }
     }
 }

@@ -18,6 +18,21 @@ namespace GarviTor.DotSpatial.Utilities.Projections
 		private static readonly Regex s_UtmWgs1984Zone = new Regex(@"^WGS1984UTMZone(\d{1,2})([NS])$");
 
 		/// <summary>
+		/// The coordinate systems that points can be projected to.
+		/// </summary>
+		public static IEnumerable<string> CoordinateSystems => new[] { s_UtmWgs1984 };
+
+		/// <summary>
+		/// The zones of a coordinate system; none for a system it doesn't know.
+		/// </summary>
+		public static IEnumerable<string> CoordinateSystemZones(string coordinateSystem)
+		{
+			if (coordinateSystem != s_UtmWgs1984)
+				return Enumerable.Empty<string>();
+			return Enumerable.Range(1, 60).SelectMany(zone => new[] { $"WGS1984UTMZone{zone}N", $"WGS1984UTMZone{zone}S" });
+		}
+
+		/// <summary>
 		/// Projects each point; the altitude goes to Z unchanged.
 		/// </summary>
 		public static bool ProjectFromLatLonAlt(DotSpatial3DPointSet pointSet, string coordinateSystem, string coordinateSystemZone,

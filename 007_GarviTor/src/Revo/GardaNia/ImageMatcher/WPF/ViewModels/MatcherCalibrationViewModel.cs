@@ -218,23 +218,23 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
         private void CheckCalibrationLoad(CalibrationInfo.LoadStatus lastLoadedStatus, CalibrationInfo.LoadStatus defaultLoadedStatus, out bool enforceCalibrationInput)
         {
             enforceCalibrationInput = false;
-            if (lastLoadedStatus == CalibrationInfo.LoadStatus.Loaded)
+            if (lastLoadedStatus == CalibrationInfo.LoadStatus.FullyLoaded)
             {
                 return;
             }
-            if (lastLoadedStatus == CalibrationInfo.LoadStatus.LoadedButNotComplete)
+            if (lastLoadedStatus == CalibrationInfo.LoadStatus.PartlyLoaded)
             {
-                m_DialogueService.ShowInformationDialogue("Last used calibration not fully loaded."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Info);
+                m_DialogueService.ShowInformationDialogue("Last used calibration not fully loaded."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Information);
                 enforceCalibrationInput = true;
                 return;
             }
             string prependedMessage = "";
             switch (lastLoadedStatus)
             {
-                case CalibrationInfo.LoadStatus.NotFound:
+                case CalibrationInfo.LoadStatus.DoesntExist:
                     prependedMessage = "Previous calibration not found";
                     break;
-                case CalibrationInfo.LoadStatus.Failed:
+                case CalibrationInfo.LoadStatus.DidntLoad:
                     prependedMessage = "Previous calibration wouldn't load";
                     break;
             }
@@ -245,20 +245,20 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
             {
                 default:
                     return;
-                case CalibrationInfo.LoadStatus.NotFound:
+                case CalibrationInfo.LoadStatus.DoesntExist:
                     string noDefaultsMessage = String.IsNullOrEmpty(prependedMessage)
                                                    ? "Factory defaults don't exist - copy file?"
                                                    : String.Format("{0} and factory defaults don't exist - copy file?", prependedMessage);
                     RequestDefaultsLoadOrEntry(noDefaultsMessage, out enforceCalibrationInput);
                     break;
-                case CalibrationInfo.LoadStatus.Failed:
+                case CalibrationInfo.LoadStatus.DidntLoad:
                     string failedDefaultsMessage = String.IsNullOrEmpty(prependedMessage)
                                                        ? "Factory defaults wouldn't load - copy file?"
                                                        : String.Format("{0} and factory defaults wouldn't load - copy file?", prependedMessage);
                     RequestDefaultsLoadOrEntry(failedDefaultsMessage, out enforceCalibrationInput);
                     break;
-                case CalibrationInfo.LoadStatus.LoadedButNotComplete:
-                    m_DialogueService.ShowInformationDialogue("Factory defaults loaded but some data missing."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Info);
+                case CalibrationInfo.LoadStatus.PartlyLoaded:
+                    m_DialogueService.ShowInformationDialogue("Factory defaults loaded but some data missing."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Information);
                     enforceCalibrationInput = true;
                     // Once the defaults are known to be incomplete, the next save writes the
                     // factory defaults instead of asking for a name.
@@ -277,14 +277,14 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
             {
                 if (!CurrentCalibration.IsFullyDefined)
                 {
-                    m_DialogueService.ShowInformationDialogue("Factory defaults loaded but some data missing."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Info);
+                    m_DialogueService.ShowInformationDialogue("Factory defaults loaded but some data missing."+Environment.NewLine+"Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Information);
                     enforceCalibrationInput = true;
                     m_DefiningDefaults = true;
                 }
             }
             else
             {
-                m_DialogueService.ShowInformationDialogue("Factory defaults not loaded"+(String.IsNullOrEmpty(errorMessage) ? "" : " ("+errorMessage+")")+"." + Environment.NewLine + "Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Info);
+                m_DialogueService.ShowInformationDialogue("Factory defaults not loaded"+(String.IsNullOrEmpty(errorMessage) ? "" : " ("+errorMessage+")")+"." + Environment.NewLine + "Please enter calibration information.", m_MessageTitleText, DialogueServices.MessageType.Information);
                 enforceCalibrationInput = true;
                 m_DefiningDefaults = true;
             }

@@ -167,7 +167,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
                 // t.Result throws again if Align threw, and then the buttons below are never
                 // re-enabled.
                 if (t.Result)
-                    m_DialogueService.ShowInformationDialogue(MatcherHelpers.SuccessfulAlignment(percentageMatch), m_MessageTitleText, DialogueServices.MessageType.Info);
+                    m_DialogueService.ShowInformationDialogue(MatcherHelpers.SuccessfulAlignment(percentageMatch), m_MessageTitleText, DialogueServices.MessageType.Information);
                 else
                     m_DialogueService.ShowInformationDialogue("Image matching failure: "+errorMessage, m_MessageTitleText, DialogueServices.MessageType.Warning);
 

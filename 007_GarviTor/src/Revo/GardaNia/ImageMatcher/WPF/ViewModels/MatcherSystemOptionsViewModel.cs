@@ -87,7 +87,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
                     if (!string.IsNullOrEmpty(errMsg))
                         message += $"{System.Environment.NewLine}{errMsg}";
 
-                    m_DialogueService.ShowInformationDialogue(message, m_MessageTitleText, DialogueServices.MessageType.MatcherInformation);
+                    m_DialogueService.ShowInformationDialogue(message, m_MessageTitleText, DialogueServices.MessageType.Information);
                 }
                 // This is raised whatever the validation result, because the new folder has
                 // already been stored.

@@ -87,7 +87,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
         public void OnFileDrop(object sender, string[] filePaths)
         {
             if (filePaths.Length > 1)
-                m_DialogueService.ShowInformationDialogue("Drag one scanner trajectory file only.", m_MessageTitleText, messageType: DialogueServices.MessageType.Critical);
+                m_DialogueService.ShowInformationDialogue("Drag one scanner trajectory file only.", m_MessageTitleText, messageType: DialogueServices.MessageType.Error);
             // Only the first dropped path is considered.
             string filePath = filePaths[0];
             // Dropped files must pass the trajectory content check before they are accepted, while
@@ -98,7 +98,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
             }
             else
             {
-                m_DialogueService.ShowInformationDialogue("Invalid trajectory file.", m_MessageTitleText, messageType: DialogueServices.MessageType.Critical);
+                m_DialogueService.ShowInformationDialogue("Invalid trajectory file.", m_MessageTitleText, messageType: DialogueServices.MessageType.Error);
             }
         }
     }

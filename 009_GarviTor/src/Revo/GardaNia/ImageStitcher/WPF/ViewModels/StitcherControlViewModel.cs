@@ -149,7 +149,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
 
             if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out folderPath, out error))
             {
-                m_DialogueService.ShowInformationDialogue(error, m_MessageTitleText, DialogueServices.MessageType.warning);
+                m_DialogueService.ShowInformationDialogue(error, m_MessageTitleText, DialogueServices.MessageType.Warning);
                 return;
             }
 
@@ -167,7 +167,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                 m_DialogueService.ShowInformationDialogue(
                     "Cannot process data without valid licence." + Environment.NewLine + errorMessage,
                     m_MessageTitleText,
-                    DialogueServices.MessageType.warning);
+                    DialogueServices.MessageType.Warning);
                 return;
             }
 
@@ -176,7 +176,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                 m_DialogueService.ShowInformationDialogue(
                     "Please select folder first.",
                     m_MessageTitleText,
-                    DialogueServices.MessageType.warning);
+                    DialogueServices.MessageType.Warning);
                 return;
             }
 
@@ -186,7 +186,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                 m_DialogueService.ShowInformationDialogue(
                     "Folder doesn't exist.",
                     m_MessageTitleText,
-                    DialogueServices.MessageType.warning);
+                    DialogueServices.MessageType.Warning);
                 return;
             }
 
@@ -210,7 +210,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                     m_DialogueService.ShowInformationDialogue(
                         "Could not delete stitch output folder.",
                         m_MessageTitleText,
-                        DialogueServices.MessageType.warning);
+                        DialogueServices.MessageType.Warning);
                     return;
                 }
             }
@@ -235,14 +235,14 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                             m_DialogueService.ShowInformationDialogue(
                                 "Image stitching complete.",
                                 m_MessageTitleText,
-                                DialogueServices.MessageType.information);
+                                DialogueServices.MessageType.Information);
                         }
                         else
                         {
                             m_DialogueService.ShowInformationDialogue(
                                 "Stitching Failure: " + errorMessage,
                                 m_MessageTitleText,
-                                DialogueServices.MessageType.error);
+                                DialogueServices.MessageType.Error);
                         }
 
                         // Reset runs after either outcome; Stitch is turned back on without

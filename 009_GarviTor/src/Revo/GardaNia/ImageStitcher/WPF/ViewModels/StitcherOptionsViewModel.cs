@@ -89,7 +89,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                     m_DialogueService.ShowInformationDialogue(
                         "Invalid distance spacing value.",
                         m_MessageTitleText,
-                        DialogueServices.MessageType.warning);
+                        DialogueServices.MessageType.Warning);
                     // On a rejected value no change is raised, so the box keeps the typed text
                     // until the next refresh.
                     return;
@@ -102,7 +102,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                     m_DialogueService.ShowInformationDialogue(
                         validityMessage,
                         m_MessageTitleText,
-                        DialogueServices.MessageType.warning);
+                        DialogueServices.MessageType.Warning);
                     return;
                 }
 
@@ -466,7 +466,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
             {
                 m_DialogueService.ShowInformationDialogue(
                     string.Format("Some options read from file were invalid and have been set to defaults ({0}).", status),
-                    m_MessageTitleText, DialogueServices.MessageType.warning);
+                    m_MessageTitleText, DialogueServices.MessageType.Warning);
             }
 
             // Editing works on a clone, so changes reach CurrentOptions only through Save.

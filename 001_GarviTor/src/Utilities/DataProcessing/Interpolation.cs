@@ -104,16 +104,10 @@ namespace GarviTor.Utilities.DataProcessing
                 return false;
             }
             var x = inputXData?.ToArray();
-            var y = inputYData?.ToArray();
-            if (x != null && y != null && x.Length != y.Length)
-            {
-                errorMessage = "Mismatch in data sizes for resampling.";
-                return false;
-            }
             IEnumerable<double> outputYData;
             var pointsInOutput = x == null || x.Length == 0 ? 0 : (int)Math.Floor((x.Last() - x.First()) / step) + 1;
             var outputXData = Enumerable.Range(0, pointsInOutput).Select(i => x.First() + i * step).ToArray();
-            if (!LinearInterpolateXY(x, y, outputXData, out outputYData, out errorMessage))
+            if (!LinearInterpolateXY(x, inputYData, outputXData, out outputYData, out errorMessage))
                 return false;
             regularXData = outputXData;
             regularYData = outputYData.ToArray();

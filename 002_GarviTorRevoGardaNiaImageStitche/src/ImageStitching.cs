@@ -166,7 +166,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             }
             try
             {
-                var wrapper = new NCTechWrapper();
+                using var wrapper = new NCTechWrapper();
                 if (!wrapper.Initialise())
                 {
                     errorMessage = "Cannot intialise image stitching.";

@@ -41,7 +41,7 @@ namespace GardaNia.Tests
             for (var i = 0; i < rows.Length; i++)
             {
                 var expected = CaptureData.ScannerStart + CaptureData.FirstImageAfterScanner + frames[i];
-                Assert.InRange(CaptureData.Number(rows[i][2]) - expected, -0.025, 0.025);
+                Assert.InRange(CaptureData.Number(rows[i][2]) - expected, -0.004, 0.004);
             }
         }
 

@@ -332,10 +332,10 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			if (!CrossCorrelation.FindDelay(cameraTrajectoryHeadings, revoDeltaHeadings, out shift,
 				out percentageMatch, out errorMessage, maximumLag: 1000))
 				return false;
-			// The extra 1 accounts for the first scanner sample, which was skipped before
-			// resampling because it has no valid delta heading. Example: a shift of 40 gives a
-			// start of 41 and an end of the camera length plus 40.
-			revoDataStart = shift + 1;
+			// The shift indexes the resampled scanner series directly: its first sample was
+			// already skipped before resampling. Example: a shift of 40 gives a start of 40 and
+			// an end of the camera length plus 40.
+			revoDataStart = shift;
 			// This end index is computed but not used by the caller.
 			revoDataEnd = cameraTrajectoryHeadings.Length + shift;
 			return true;

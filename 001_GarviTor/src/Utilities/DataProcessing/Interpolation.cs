@@ -98,11 +98,6 @@ namespace GarviTor.Utilities.DataProcessing
         {
             regularXData = null;
             regularYData = null;
-            if (step <= 0)
-            {
-                errorMessage = "Invalid step for resampling.";
-                return false;
-            }
             var x = inputXData?.ToArray();
             IEnumerable<double> outputYData;
             var pointsInOutput = x == null || x.Length == 0 ? 0 : (int)Math.Floor((x.Last() - x.First()) / step) + 1;

@@ -50,6 +50,7 @@ namespace GardaNia.Tests
         {
             using var restored = new RestoredPaths(RestoredPaths.GarviTorFolder);
             var folder = MakeDataFolder(withGps: true);
+            using var culture = new CommaCulture();
             var success = GardaNiaImageMatcher.Align(folder, Path.Combine(folder, "results_traj.txt"), TestCalibration(),
                 out var percentageMatch, out var errorMessage);
             Assert.True(success, errorMessage);
@@ -68,6 +69,8 @@ namespace GardaNia.Tests
             }
             var survey = File.ReadAllLines(Path.Combine(folder, "survey_atImages.txt"));
             Assert.StartsWith("target: 624938.", survey[7]);
+            var gpsUtm = File.ReadAllLines(Path.Combine(folder, "camera_GPS_UTM.txt"));
+            Assert.All(gpsUtm, line => Assert.Equal(gpsUtm[0].Split(',').Length, line.Split(',').Length));
         }
 
         [Fact]
@@ -129,6 +132,7 @@ namespace GardaNia.Tests
         {
             var folder = TempFolder.Create();
             var trajectory = CaptureData.WriteScannerTrajectory(folder);
+            using var culture = new CommaCulture();
             var matcher = new GardaNiaImageMatcher(new GardaNiaInfo());
             Assert.True(matcher.RunDiagnostics(trajectory, "", out var errorMessage), errorMessage);
             var rows = CaptureData.ReadCsv(Path.Combine(folder, "roll_pitch_heading.csv"));
@@ -136,8 +140,8 @@ namespace GardaNia.Tests
             Assert.Equal(7, rows[0].Length);
 
             var encoderFile = Path.Combine(folder, "encoder.txt");
-            File.WriteAllLines(encoderFile, Enumerable.Range(0, 100).Select(i =>
-                $"{CaptureData.ScannerStart + i * 0.5:0.00000},0,0,0,{Math.Cos(i * 0.01):0.0000},{Math.Sin(i * 0.01):0.0000},0,0"));
+            File.WriteAllLines(encoderFile, Enumerable.Range(0, 100).Select(i => FormattableString.Invariant(
+                $"{CaptureData.ScannerStart + i * 0.5:0.00000},0,0,0,{Math.Cos(i * 0.01):0.0000},{Math.Sin(i * 0.01):0.0000},0,0")));
             Assert.True(matcher.RunDiagnostics(trajectory, encoderFile, out errorMessage), errorMessage);
             rows = CaptureData.ReadCsv(Path.Combine(folder, "roll_pitch_heading_encoder.csv"));
             Assert.Equal(8, rows[0].Length);
@@ -189,6 +193,12 @@ namespace GardaNia.Tests
             Assert.Equal(CalibrationInfo.LoadStatus.DidntNeed, defaultStatus);
             Assert.Equal("Rig 2", name);
             Assert.Equal(new[] { "Rig 2", "Factory Default" }, CalibrationInfo.AvailableCalibrations);
+
+            // A corrupted current calibration falls back to the factory default.
+            File.WriteAllText(Directory.GetFiles(RestoredPaths.GardaNiaToolsFolder, "Rig 2.xml", SearchOption.AllDirectories).Single(), "<CalibrationInfo");
+            info = CalibrationInfo.GetCurrentCalibrationInfo(out lastStatus, out defaultStatus, out name);
+            Assert.Equal(CalibrationInfo.CreateZeroCalibration(), info);
+            Assert.Equal((CalibrationInfo.LoadStatus.DidntLoad, CalibrationInfo.LoadStatus.FullyLoaded), (lastStatus, defaultStatus));
 
             Assert.False(CalibrationInfo.CopyFactoryFile(factoryFile + ".missing", out errorMessage));
             Assert.Equal("selected file not found", errorMessage);

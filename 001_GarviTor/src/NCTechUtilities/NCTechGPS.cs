@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -90,15 +91,15 @@ namespace GarviTor.NCTechUtilities
 						}
 
 						// First element is the time in camera time
-						var imageTime = double.Parse(lineElements[s_IndexOfSeconds]) + double.Parse(lineElements[s_IndexOfMicroSeconds]) * s_MicroSecondsToSecondsMultiplier;
+						var imageTime = double.Parse(lineElements[s_IndexOfSeconds], CultureInfo.InvariantCulture) + double.Parse(lineElements[s_IndexOfMicroSeconds], CultureInfo.InvariantCulture) * s_MicroSecondsToSecondsMultiplier;
 
 						// Convert to scanner time and add to list of times
 						var imageScannerTime = imageTime - cameraScannerTimeOffset;
 
 						// Latitude, longitude and altitude elements are the camera location
-						var imageLatitude = double.Parse(lineElements[s_IndexOfLatitude]) * s_LatitudeMultiplier;
-						var imageLongitude = double.Parse(lineElements[s_IndexOfLongitude]) * s_LongitudeMultiplier;
-						var imageAltitude = double.Parse(lineElements[s_IndexOfAltitude]) * s_AltitudeMultiplier;
+						var imageLatitude = double.Parse(lineElements[s_IndexOfLatitude], CultureInfo.InvariantCulture) * s_LatitudeMultiplier;
+						var imageLongitude = double.Parse(lineElements[s_IndexOfLongitude], CultureInfo.InvariantCulture) * s_LongitudeMultiplier;
+						var imageAltitude = double.Parse(lineElements[s_IndexOfAltitude], CultureInfo.InvariantCulture) * s_AltitudeMultiplier;
 						var cameraLocation = new GeoLLADataPoint(imageLatitude, imageLongitude, imageAltitude);
 
 						return new Tuple<GeoLLADataPoint, double>(cameraLocation, imageScannerTime);
@@ -262,10 +263,10 @@ namespace GarviTor.NCTechUtilities
 
 						// Write our new file
 						outWrite.WriteLine(
-							timesAtGpsPoints[i].ToString("0.00000") + s_FileDelimiter + string.Join(s_FileDelimiter.ToString(), lineElements.Skip(s_ColumnsOfTime)) +
-							s_FileDelimiter + projectedGpsPoints.ElementAt(i).X.ToString(s_UTMXYZFormatString) +
-							s_FileDelimiter + projectedGpsPoints.ElementAt(i).Y.ToString(s_UTMXYZFormatString) +
-							s_FileDelimiter + projectedGpsPoints.ElementAt(i).Z.ToString(s_UTMXYZFormatString)
+							timesAtGpsPoints[i].ToString("0.00000", CultureInfo.InvariantCulture) + s_FileDelimiter + string.Join(s_FileDelimiter.ToString(), lineElements.Skip(s_ColumnsOfTime)) +
+							s_FileDelimiter + projectedGpsPoints.ElementAt(i).X.ToString(s_UTMXYZFormatString, CultureInfo.InvariantCulture) +
+							s_FileDelimiter + projectedGpsPoints.ElementAt(i).Y.ToString(s_UTMXYZFormatString, CultureInfo.InvariantCulture) +
+							s_FileDelimiter + projectedGpsPoints.ElementAt(i).Z.ToString(s_UTMXYZFormatString, CultureInfo.InvariantCulture)
 							);
 					}
 				}

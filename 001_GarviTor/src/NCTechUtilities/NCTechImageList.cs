@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -122,7 +123,7 @@ namespace GarviTor.NCTechUtilities
 					}
 
 					// Convert to scanner time and add to list of times
-					var imageScannerTime = double.Parse(lineElements[s_IndexOfTime]) - cameraScannerTimeOffset;
+					var imageScannerTime = double.Parse(lineElements[s_IndexOfTime], CultureInfo.InvariantCulture) - cameraScannerTimeOffset;
 
 					// Does this point lie within the scanner points?
 					if (imageScannerTime >= revoTimes.First() && imageScannerTime <= revoTimes.Last())
@@ -132,9 +133,9 @@ namespace GarviTor.NCTechUtilities
 						matchedRPHData.Add(RevoTrajectoryRPHPoint.CreateFromInterpolation(imageScannerTime, revoTrajectoryPoints, matchedIndex, matchedFraction));
 
 						// The other elements are the camera location
-						var imageLatitude = double.Parse(lineElements[s_IndexOfLatitude]);
-						var imageLongitude = double.Parse(lineElements[s_IndexOfLongitude]);
-						var imageAltitude = double.Parse(lineElements[s_IndexOfAltitude]);
+						var imageLatitude = double.Parse(lineElements[s_IndexOfLatitude], CultureInfo.InvariantCulture);
+						var imageLongitude = double.Parse(lineElements[s_IndexOfLongitude], CultureInfo.InvariantCulture);
+						var imageAltitude = double.Parse(lineElements[s_IndexOfAltitude], CultureInfo.InvariantCulture);
 						var cameraLocation = new GeoLLADataPoint(imageLatitude, imageLongitude, imageAltitude);
 
 						// Store

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -83,13 +84,13 @@ namespace GarviTor.NCTechUtilities
 			}
 
 			// First element is the time
-			Time = double.Parse(lineElements[0]);
+			Time = double.Parse(lineElements[0], CultureInfo.InvariantCulture);
 
 			// Sixth and seventh elements are the Roll and Pitch
-			Roll = double.Parse(lineElements[5]);
-			Pitch = double.Parse(lineElements[6]);
+			Roll = double.Parse(lineElements[5], CultureInfo.InvariantCulture);
+			Pitch = double.Parse(lineElements[6], CultureInfo.InvariantCulture);
 			// Heading is in the 8th element, as an anti-clockwise bearing with an inverted sign
-			Heading = double.Parse(lineElements[7]) * s_HeadingScalor;
+			Heading = double.Parse(lineElements[7], CultureInfo.InvariantCulture) * s_HeadingScalor;
 		}
 
 		/// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 
 namespace GarviTor.OrbitUtilities
@@ -54,9 +55,9 @@ namespace GarviTor.OrbitUtilities
 					// Ids are 1-based. Heading is written before roll and pitch to follow the
 					// header order, not the parameter order. The trailing camera, quality, line,
 					// colour and accuracy columns are fixed constants on every row.
-					outFile.WriteLine("{0},{1},{2:0.0000},{3:0.0000},{4:0.0000},{5:0.0000},{6:0.0000},{7:0.0000},{8:0.0000},{9},{10},{11},{12},{13}",
+					outFile.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:0.0000},{3:0.0000},{4:0.0000},{5:0.0000},{6:0.0000},{7:0.0000},{8:0.0000},{9},{10},{11},{12},{13}",
 						i + 1, imageFileNames[i], imageTimes[i], imageX[i], imageY[i], imageZ[i], imageHeading[i], imageRoll[i], imagePitch[i],
-						"0", "1", "0", "C0;0;0;0;0;0", "0.1");
+						"0", "1", "0", "C0;0;0;0;0;0", "0.1"));
 				}
 			}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -76,8 +77,8 @@ namespace GarviTor.SurveyFileUtilities
 				{
 					// Coordinates go out to millimetres (three places) and time to five places;
 					// each line pairs the point at index i with times[i].
-					outWrite.WriteLine("target: {0:0.000}, {1:0.000}, {2:0.000}\ttime: {3:0.00000}",
-						projectedPointsArray[i].X, projectedPointsArray[i].Y, projectedPointsArray[i].Z, times[i]);
+					outWrite.WriteLine(string.Format(CultureInfo.InvariantCulture, "target: {0:0.000}, {1:0.000}, {2:0.000}\ttime: {3:0.00000}",
+						projectedPointsArray[i].X, projectedPointsArray[i].Y, projectedPointsArray[i].Z, times[i]));
 				}
 
 				// Add an empty line at the end for safety

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -59,11 +60,11 @@ namespace GarviTor.Revo.DataProcessing
 			}
 
 			// First element is the time (rounded to avoid float epsilon errors)
-			Time = Math.Round(double.Parse(lineElements[0]), 5);
+			Time = Math.Round(double.Parse(lineElements[0], CultureInfo.InvariantCulture), 5);
 
 			// Convert the quaternion components to an angle of rotation
-			var encoderX = Math.Round(double.Parse(lineElements[4]), 4);
-			var encoderY = Math.Round(double.Parse(lineElements[5]), 4);
+			var encoderX = Math.Round(double.Parse(lineElements[4], CultureInfo.InvariantCulture), 4);
+			var encoderY = Math.Round(double.Parse(lineElements[5], CultureInfo.InvariantCulture), 4);
 			var encoderX_2 = Math.Pow(encoderX, 2);
 			var encoderY_2 = Math.Pow(encoderY, 2);
 			this.Angle = RevoTrajectoryRPHPoint.RollFromQuaternions(encoderX, encoderY, 0, 0,

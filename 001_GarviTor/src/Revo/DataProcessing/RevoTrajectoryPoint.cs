@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -52,17 +53,16 @@ namespace GarviTor.Revo.DataProcessing
                 throw new ArgumentException(string.Format("Revo trajectory file data line not in correct format ({0}).", fileLine));
             }
 
-            // Parsing uses the current culture, so a comma-decimal locale misreads files written
-            // with dot decimals. Rounding to 4 or 5 places is what the tolerance comparer relies
-            // on.
-            TimeStamp = Math.Round(double.Parse(dataArray[0]), 5); // these are epoch times so just used for cross correlation
-            X = Math.Round(double.Parse(dataArray[1]), 4);
-            Y = Math.Round(double.Parse(dataArray[2]), 4);
-            Z = Math.Round(double.Parse(dataArray[3]), 4);
-            QW = Math.Round(double.Parse(dataArray[4]), 4);
-            QX = Math.Round(double.Parse(dataArray[5]), 4);
-            QY = Math.Round(double.Parse(dataArray[6]), 4);
-            QZ = Math.Round(double.Parse(dataArray[7]), 4);
+            // Files are written with dot decimals whatever the locale. Rounding to 4 or 5 places
+            // is what the tolerance comparer relies on.
+            TimeStamp = Math.Round(double.Parse(dataArray[0], CultureInfo.InvariantCulture), 5); // these are epoch times so just used for cross correlation
+            X = Math.Round(double.Parse(dataArray[1], CultureInfo.InvariantCulture), 4);
+            Y = Math.Round(double.Parse(dataArray[2], CultureInfo.InvariantCulture), 4);
+            Z = Math.Round(double.Parse(dataArray[3], CultureInfo.InvariantCulture), 4);
+            QW = Math.Round(double.Parse(dataArray[4], CultureInfo.InvariantCulture), 4);
+            QX = Math.Round(double.Parse(dataArray[5], CultureInfo.InvariantCulture), 4);
+            QY = Math.Round(double.Parse(dataArray[6], CultureInfo.InvariantCulture), 4);
+            QZ = Math.Round(double.Parse(dataArray[7], CultureInfo.InvariantCulture), 4);
         }
 
         private static readonly int s_ElementsPerFileLine = 8;

@@ -13,7 +13,9 @@ namespace GarviTor.Utilities.FileHandling
         public static List<string> GetUsbDevices()
         {
             var usbDriveLetters = new List<string>();
-            var usbDriveCollection = new ManagementObjectSearcher("select * from Win32_DiskDrive WHERE InterfaceType='USB'").Get().Cast<ManagementObject>();
+            using var usbDriveSearcher = new ManagementObjectSearcher("select * from Win32_DiskDrive WHERE InterfaceType='USB'");
+            using var usbDrives = usbDriveSearcher.Get();
+            var usbDriveCollection = usbDrives.Cast<ManagementObject>();
             if (usbDriveCollection == null)
             {
                 return usbDriveLetters;

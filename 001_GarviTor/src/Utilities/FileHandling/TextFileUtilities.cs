@@ -21,8 +21,7 @@ namespace GarviTor.Utilities.FileHandling
         public static bool ContainsHeaderLine(string filePath, IEnumerable<string> headerLines, string fileIdentifyingText, out string errorMessage)
         {
             errorMessage = string.Empty;
-            // The trimmed result is discarded, so the name is used untrimmed in messages.
-            fileIdentifyingText.Trim();
+            fileIdentifyingText = fileIdentifyingText.Trim();
             try
             {
                 if (File.Exists(filePath))

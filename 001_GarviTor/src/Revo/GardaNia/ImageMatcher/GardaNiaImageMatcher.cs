@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using Newtonsoft.Json;
@@ -164,8 +165,9 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			if (!GarviTor.Utilities.DataProcessing.Interpolation.ResampleOnFixedX(cameraTrajectoryPoints.Select(x => x.Time).ToArray().ToArray(), cameraTrajectoryPoints.Select(x => x.Heading).ToArray(), s_TimeIntervalAt100Hz, out var regularCameraTimes, out var regularCameraHeadings, out errorMessage)) return false;
 			int revoDataStart;
 			int revoDataEnd;
-			// Camera headings are absolute while scanner headings are per-sample deltas. Both
-			// series are resampled at 100 Hz, so each shift index equals 10 ms.
+			// The camera's heading column is its gyro's z rate, so both series are rates of turn,
+			// and Pearson correlation ignores their scale. Both series are resampled at 100 Hz, so
+			// each shift index equals 10 ms.
 			if (!FindOffset(regularRevoHeadings.ToArray(), regularCameraHeadings.ToArray(), out revoDataStart, out revoDataEnd, out percentageMatch, out errorMessage))
 				return false;
 			// A non-negative start means the camera series begins inside the scanner series. A
@@ -400,7 +402,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			// Deltas are wrapped to ±180 so that crossing the ±180 boundary gives a small change
 			// instead of roughly 360.
 			const string lineFormat = "{0:0.0000},{1:0.0000},{2:0.0000},{3:0.0000},{4:0.0000},{5:0.0000},{6:0.0000}";
-			return string.Format(lineFormat, thisPoint.TimeStamp, thisPoint.Roll, thisPoint.Pitch,
+			return string.Format(CultureInfo.InvariantCulture, lineFormat, thisPoint.TimeStamp, thisPoint.Roll, thisPoint.Pitch,
 				thisPoint.Heading, Angles.CoerceAngleTo180(thisPoint.Roll - previousPoint.Roll),
 				Angles.CoerceAngleTo180(thisPoint.Pitch - previousPoint.Pitch),
 				Angles.CoerceAngleTo180(thisPoint.Heading - previousPoint.Heading));
@@ -462,7 +464,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 				// Times outside the encoder's range leave the last column empty, while the
 				// trailing comma keeps the column count the same.
 				if (encoderAngle.HasValue)
-					lineToWrite += (encoderAngle.Value);
+					lineToWrite += encoderAngle.Value.ToString(CultureInfo.InvariantCulture);
 				outputFile.WriteLine(lineToWrite);
 			}
 			return true;

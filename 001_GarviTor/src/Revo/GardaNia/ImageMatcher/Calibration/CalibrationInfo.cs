@@ -123,6 +123,10 @@ public class CalibrationInfo
             {
                 File.Delete( s_LastCalibrationNameFilePath );
             }
+            catch( System.InvalidOperationException )
+            {
+                // Malformed XML: falls through to the default with lastLoadedStatus left at DidntLoad.
+            }
         }
         defaultStatus = LoadStatus.DoesntExist;
         if( File.Exists( s_DefaultCalibrationInfoFilePath ) )

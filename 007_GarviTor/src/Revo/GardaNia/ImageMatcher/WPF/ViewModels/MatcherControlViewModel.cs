@@ -124,6 +124,9 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
         {
             string returnedPath;
             string errorMessage;
+            // Drops are refused while an alignment runs, as the browse button is.
+            if (!CanBrowse)
+                return;
             if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out returnedPath, out errorMessage))
             {
                 m_DialogueService.ShowInformationDialogue(errorMessage, m_MessageTitleText, DialogueServices.MessageType.Error);
@@ -158,24 +161,22 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
             CanAlign = false;
             CanBrowse = false;
             double percentageMatch = 0.0;
-            // Align runs on a thread-pool thread. The continuation has no scheduler given, so it
-            // may run off the UI thread, and it sets bound properties and shows dialogues from
-            // there. errorMessage and percentageMatch are captured locals written by Align.
+            // Align runs on a thread-pool thread; the continuation runs back on the UI thread.
+            // errorMessage and percentageMatch are captured locals written by Align.
             Task<bool>.Factory.StartNew(() => GardaNiaImageMatcher.Align(FolderPath, ScannerTrajectoryFileVM.ScannerTrajectoryFile, CurrentCalibration, out percentageMatch, out errorMessage)).ContinueWith(t =>
             {
                 SpinnerVisibility = Visibility.Hidden;
-                // t.Result throws again if Align threw, and then the buttons below are never
-                // re-enabled.
-                if (t.Result)
+                // A throw from Align is shown as a failure, and the buttons below are re-enabled.
+                if (t.IsFaulted)
+                    errorMessage = t.Exception.GetBaseException().Message;
+                if (!t.IsFaulted && t.Result)
                     m_DialogueService.ShowInformationDialogue(MatcherHelpers.SuccessfulAlignment(percentageMatch), m_MessageTitleText, DialogueServices.MessageType.Information);
                 else
                     m_DialogueService.ShowInformationDialogue("Image matching failure: "+errorMessage, m_MessageTitleText, DialogueServices.MessageType.Warning);
 
                 CanBrowse = true;
-                // CanAlign is turned back on without checking again that the folder and trajectory
-                // file still exist.
-                CanAlign = true;
-            });
+                UpdateCanAlignOnFolderOrFileChange();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
 }

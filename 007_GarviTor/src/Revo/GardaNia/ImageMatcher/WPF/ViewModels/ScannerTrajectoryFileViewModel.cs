@@ -86,6 +86,9 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
 
         public void OnFileDrop(object sender, string[] filePaths)
         {
+            // Drops are refused while browsing is locked, as during a run.
+            if (!CanBrowse)
+                return;
             if (filePaths.Length > 1)
                 m_DialogueService.ShowInformationDialogue("Drag one scanner trajectory file only.", m_MessageTitleText, messageType: DialogueServices.MessageType.Error);
             // Only the first dropped path is considered.

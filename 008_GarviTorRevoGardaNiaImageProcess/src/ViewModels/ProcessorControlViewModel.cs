@@ -191,18 +191,23 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
         }
 
         /// <summary>
-        /// Processing needs an existing folder and at least one step picked, and matching also
-        /// needs a trajectory file. For example, stitching alone with no trajectory file is
-        /// allowed.
+        /// Processing needs no run under way, an existing folder and at least one step picked, and
+        /// matching also needs a trajectory file. For example, stitching alone with no trajectory
+        /// file is allowed.
         /// </summary>
         void UpdateCanProcess()
         {
-            CanProcess = Directory.Exists(m_FolderPath) && (DoStitching || DoMatching) && (!DoMatching || m_ScannerTrajectoryFileExists);
+            CanProcess = CanBrowse && Directory.Exists(m_FolderPath) && (DoStitching || DoMatching) && (!DoMatching || m_ScannerTrajectoryFileExists);
         }
 
         public void OnFileDrop(object sender, string[] filePaths)
         {
             string folderToImport, messageFromURLValidation;
+            // Drops are refused while a run has the browse button locked.
+            if (!CanBrowse)
+            {
+                return;
+            }
             // Drops of several items or of plain files are refused with a message and leave the
             // folder as it was.
             if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out folderToImport, out messageFromURLValidation))
@@ -289,13 +294,18 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
                 return ProcessingState.NotStarted;
             }).ContinueWith((t) =>
             {
+                // A throw from the stitcher is a stitching failure with its message.
+                if (t.IsFaulted)
+                {
+                    errorMessage = t.Exception.GetBaseException().Message;
+                }
                 // anything wrong with stitching?
-                if (t.Result == ProcessingState.StitchingFailed)
+                if (t.IsFaulted || t.Result == ProcessingState.StitchingFailed)
                 {
                     // After a stitching failure matching is skipped, and that state passes through
                     // to the last step, which shows no second message.
                     m_DialogueService.ShowInformationDialogue("Stitching Failure: " + errorMessage, m_MessageTitleText, DialogueServices.MessageType.Warning);
-                    return t.Result;
+                    return ProcessingState.StitchingFailed;
                 }
 
                 // match as we have to
@@ -315,15 +325,20 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
 
             }).ContinueWith((Task<ProcessingState> t) =>
             {
+                // A throw from the matcher is a matching failure with its message.
+                if (t.IsFaulted)
+                {
+                    errorMessage = t.Exception.GetBaseException().Message;
+                }
                 // anything wrong with matching?
-                if (t.Result == ProcessingState.AlignmentSucceeded)
+                if (!t.IsFaulted && t.Result == ProcessingState.AlignmentSucceeded)
                 {
                     // Only the alignment states raise a dialogue here. Stitch-only runs end
                     // quietly.
                     string message = MatcherHelpers.SuccessfulAlignment(percentageMatch);
                     m_DialogueService.ShowInformationDialogue(message, m_MessageTitleText, DialogueServices.MessageType.Information);
                 }
-                else if (t.Result == ProcessingState.AlignmentFailed)
+                else if (t.IsFaulted || t.Result == ProcessingState.AlignmentFailed)
                 {
                     m_DialogueService.ShowInformationDialogue("Image matching failure: " + errorMessage, m_MessageTitleText, DialogueServices.MessageType.Warning);
                 }
@@ -331,11 +346,9 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
                 // UNLOCK!!
                 SpinnerVisibility = Visibility.Hidden;
                 CanBrowse = true;
-                // CanProcess is set to true here even if the folder or trajectory file has changed
-                // during the run.
-                CanProcess = true;
+                UpdateCanProcess();
                 ProcessInfo = "";
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         /// <summary>

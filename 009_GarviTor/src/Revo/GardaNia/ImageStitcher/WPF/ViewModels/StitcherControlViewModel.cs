@@ -147,6 +147,10 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
             // An invalid drop shows the helper's error and leaves FolderPath as it was.
             string folderPath, error;
 
+            // Drops are refused while a stitch has the browse button locked.
+            if (!CanBrowse)
+                return;
+
             if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out folderPath, out error))
             {
                 m_DialogueService.ShowInformationDialogue(error, m_MessageTitleText, DialogueServices.MessageType.Warning);
@@ -222,15 +226,16 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
             CanBrowse = false;
             ProgressInfo = "Stitching Images...";
 
-            // The stitch runs on a pool thread; errorMessage is captured by the lambda and set by
-            // the out parameter before the continuation reads it.
+            // The stitch runs on a pool thread and the continuation on the UI thread; errorMessage
+            // is captured by the lambda and set by the out parameter before the continuation reads it.
             Task.Factory.StartNew(() =>
                 new ImageStitching().Stitch(FolderPath, CurrentOptions, UpdateStitchProgress, out errorMessage)).ContinueWith(
                     t =>
                     {
-                        // t.Result rethrows if Stitch threw, so the dialogue is skipped and the UI
-                        // stays locked.
-                        if (t.Result)
+                        // A throw from Stitch is shown as a failure with its message.
+                        if (t.IsFaulted)
+                            errorMessage = t.Exception.GetBaseException().Message;
+                        if (!t.IsFaulted && t.Result)
                         {
                             m_DialogueService.ShowInformationDialogue(
                                 "Image stitching complete.",
@@ -245,13 +250,13 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
                                 DialogueServices.MessageType.Error);
                         }
 
-                        // Reset runs after either outcome; Stitch is turned back on without
-                        // rechecking that the folder still exists.
+                        // Reset runs after either outcome; Stitch is turned back on only while the
+                        // folder still exists.
                         SpinnerVisibility = Visibility.Hidden;
                         CanBrowse = true;
-                        CanStitch = true;
+                        CanStitch = Directory.Exists(m_FolderPath);
                         ProgressInfo = "";
-                    });
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         /// <summary>

@@ -521,8 +521,6 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
             // Drop down boxes can also be set from the setters however are not changed in the
             // getters.
             NotifyPropertyChanged("DistanceSpacing");
-            // Lens checkboxes and CurrentIndividualLensFormat are not raised here, so after a
-            // revert they may show old values until rebound.
             NotifyPropertyChanged("SelectedImageSpacing");
             // Update image decimation property so image time message that indirectly depends on it 
             // has its updated state.
@@ -541,6 +539,18 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher.WPF.ViewModels
             NotifyPropertyChanged("UseFastStitch");
             NotifyPropertyChanged("UseAutoLevel");
             NotifyPropertyChanged("UtcTimeInFileName");
+            NotifyPropertyChanged("CurrentIndividualLensFormat");
+            NotifyPropertyChanged("CreateLensImages");
+            NotifyPropertyChanged("TopLens");
+            NotifyPropertyChanged("BottomLens");
+            NotifyPropertyChanged("LeftLens");
+            NotifyPropertyChanged("RightLens");
+            NotifyPropertyChanged("FrontLens");
+            NotifyPropertyChanged("BackLens");
+            NotifyPropertyChanged("NELens");
+            NotifyPropertyChanged("SELens");
+            NotifyPropertyChanged("SWLens");
+            NotifyPropertyChanged("NWLens");
         }
     }
 }

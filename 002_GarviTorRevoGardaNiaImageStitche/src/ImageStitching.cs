@@ -133,9 +133,8 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
         #region Member variables
         Action<string> m_ProgressUpdater;
         /// <summary>
-        /// Keeps the most recent error or warning text so it can be added to the failure message.
-        /// It is never cleared, so a message from an earlier Stitch call on the same instance can
-        /// appear in a later one.
+        /// Keeps the most recent error or warning text of this Stitch call so it can be added to
+        /// the failure message.
         /// </summary>
         string m_LastErrorMessage;
         #endregion
@@ -153,6 +152,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             errorMessage = "";
             // Stored so that StitchStatusUpdater can pass progress messages on.
             m_ProgressUpdater = progressUpdater;
+            m_LastErrorMessage = null;
 
             if (!Directory.Exists(inputFolder))
             {

@@ -37,17 +37,17 @@ namespace GarviTor.Utilities.DataProcessing
             double[] shortSignal;
             double[] longSignal;
 
-            // When the lengths are equal, signal1 is treated as the short signal.
+            // When the lengths are equal, signal2 is treated as the short signal.
             bool shortIsFirst = signal2.Length > signal1.Length;
             if (shortIsFirst)
             {
-                shortSignal = signal2;
-                longSignal = signal1;
+                shortSignal = signal1;
+                longSignal = signal2;
             }
             else
             {
-                shortSignal = signal1;
-                longSignal = signal2;
+                shortSignal = signal2;
+                longSignal = signal1;
             }
 
             // Total lag count = pre-rolls + middle + post-rolls. For example, lengths 1000 and
@@ -56,11 +56,11 @@ namespace GarviTor.Utilities.DataProcessing
             double[] correlationsArray = new double[maximumPermutations];
             int correlationArrayIndex = 0;
 
-            // The number of partial-overlap lags on each side. It is the long length minus the
-            // minimum, so overlaps grow from the minimum up to long length - 1.
-            int ready = longSignal.Length - minimumPointsToMatch; // number initially in queue for exposure to comparators
+            // The number of partial-overlap lags on each side. It is the short length minus the
+            // minimum, so overlaps grow from the minimum up to short length - 1.
+            int ready = shortSignal.Length - minimumPointsToMatch; // number initially in queue for exposure to comparators
 
-            // pre-rolls - comparator (array to read from) counter short length, target pre-equipped with long data
+            // pre-rolls - comparator (array to read from) counted up from the start of long, target pre-equipped with short data
             double[] signalComparator, signalTarget;
             int desiredComparatorLength = minimumPointsToMatch;
 
@@ -75,10 +75,10 @@ namespace GarviTor.Utilities.DataProcessing
                 // delay zero at top of indices
                 signalComparator = new double[desiredComparatorLength];
                 signalTarget = new double[desiredComparatorLength];
-                // The start of short is compared against the tail of long, with the overlap
+                // The start of long is compared against the tail of short, with the overlap
                 // growing by one each step.
-                Array.Copy(shortSignal, 0, signalComparator, 0, desiredComparatorLength);
-                Array.Copy(longSignal, longSignal.Length - desiredComparatorLength, signalTarget, 0, desiredComparatorLength);
+                Array.Copy(longSignal, 0, signalComparator, 0, desiredComparatorLength);
+                Array.Copy(shortSignal, shortSignal.Length - desiredComparatorLength, signalTarget, 0, desiredComparatorLength);
                 // Pearson gives NaN for a constant window. NaN then affects Max and the delay that
                 // is picked.
                 correlationsArray[correlationArrayIndex++] = Correlation.Pearson(signalComparator, signalTarget);
@@ -92,12 +92,12 @@ namespace GarviTor.Utilities.DataProcessing
             if (shortSignal.Length == longSignal.Length)
             {
                 // the second set calculation and bone fide
-                correlationsArray[correlationArrayIndex++] = Correlation.Pearson(shortSignal, longSignal);
+                correlationsArray[correlationArrayIndex++] = Correlation.Pearson(longSignal, shortSignal);
             }
             else
             {
                 // successivley shift short thru long
-                signalComparator = new double[longSignal.Length]; // comparator is this during build
+                signalComparator = new double[shortSignal.Length]; // comparator is this during build
                 for (int counter = 0; counter < numberNotWrapping; counter++)
                 {
                     if (!IsLagSearched(correlationArrayIndex, ready, maximumLag))
@@ -105,15 +105,15 @@ namespace GarviTor.Utilities.DataProcessing
                         correlationsArray[correlationArrayIndex++] = double.NegativeInfinity;
                         continue;
                     }
-                    // Copies longSignal.Length items out of the shorter array, which exceeds its
-                    // bounds whenever the lengths differ.
-                    Array.Copy(shortSignal, counter, signalComparator, 0, longSignal.Length);
-                    correlationsArray[correlationArrayIndex++] = Correlation.Pearson(signalComparator, longSignal);
+                    // Copies a window of shortSignal.Length items out of the longer array, starting
+                    // counter items in.
+                    Array.Copy(longSignal, counter, signalComparator, 0, shortSignal.Length);
+                    correlationsArray[correlationArrayIndex++] = Correlation.Pearson(signalComparator, shortSignal);
                 }
             }
 
             // post-rolls - comparator (array to read from) initially back half of long, target pre-equipped with short data, comparator counted down
-            desiredComparatorLength = longSignal.Length - 1;
+            desiredComparatorLength = shortSignal.Length - 1;
 
             for (int counter = 0; counter < ready; counter++)
             {
@@ -126,10 +126,10 @@ namespace GarviTor.Utilities.DataProcessing
                 // delay zero at top of indices
                 signalComparator = new double[desiredComparatorLength];
                 signalTarget = new double[desiredComparatorLength];
-                // The tail of short is compared against the start of long, with the overlap
+                // The tail of long is compared against the start of short, with the overlap
                 // shrinking by one each step.
-                Array.Copy(shortSignal, shortSignal.Length - desiredComparatorLength, signalComparator, 0, desiredComparatorLength);
-                Array.Copy(longSignal, 0, signalTarget, 0, desiredComparatorLength); // target is short
+                Array.Copy(longSignal, longSignal.Length - desiredComparatorLength, signalComparator, 0, desiredComparatorLength);
+                Array.Copy(shortSignal, 0, signalTarget, 0, desiredComparatorLength); // target is short
                 correlationsArray[correlationArrayIndex++] = Correlation.Pearson(signalComparator, signalTarget);
                 desiredComparatorLength--;
             }

@@ -133,10 +133,10 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
             StitchOptionsTabActive = false;
             SystemOptionsTabActive = false;
 
-            bool hasCalib;
-            // hasCalib is set by the calibration view model; when it is true, the window opens on
-            // the calibration tab.
-            MatcherCalibrationVM = new MatcherCalibrationViewModel(MessageTitleText, out hasCalib);
+            bool enforceCalibrationInput;
+            // enforceCalibrationInput is set by the calibration view model; when it is true, the
+            // window opens on the calibration tab.
+            MatcherCalibrationVM = new MatcherCalibrationViewModel(MessageTitleText, out enforceCalibrationInput);
             StitcherOptionsVM = new StitcherOptionsViewModel(MessageTitleText);
             // The first calibration and stitcher options are passed in here; later changes only
             // reach the processor when the user leaves their tab.
@@ -145,7 +145,7 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
 
             // This runs after every view model exists, because switching tabs needs the stitcher
             // options view model.
-            if (hasCalib)
+            if (enforceCalibrationInput)
             {
                 ActivateCalibrationTab();
             }

@@ -202,7 +202,7 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
 
         public void OnFileDrop(object sender, string[] filePaths)
         {
-            string folderToImport, messageFromURLValidation;
+            string folderToImport, errorMessage;
             // Drops are refused while a run has the browse button locked.
             if (!CanBrowse)
             {
@@ -210,9 +210,9 @@ namespace GarviTor.Revo.GardaNia.ImageProcessor.ViewModels
             }
             // Drops of several items or of plain files are refused with a message and leave the
             // folder as it was.
-            if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out folderToImport, out messageFromURLValidation))
+            if (!FileDragDropHelper.ExpectSingleFolder(filePaths, out folderToImport, out errorMessage))
             {
-                m_DialogueService.ShowInformationDialogue(messageFromURLValidation, m_MessageTitleText);
+                m_DialogueService.ShowInformationDialogue(errorMessage, m_MessageTitleText);
                 return;
             }
             FolderPath = folderToImport;

@@ -11,7 +11,7 @@ namespace GarviTor.Revo.GardaNia.Settings
         /// <summary>
         /// Shared by all users on the machine, under the common application data folder.
         /// </summary>
-        private static readonly string s_LastUsedDiscoveryOptionsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GarviTor", GardaNiaInfo.ApplicationGroupTitle, "System Settings.xml");
+        private static readonly string s_SystemSettingsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GarviTor", GardaNiaInfo.ApplicationGroupTitle, "System Settings.xml");
 
         private static GardaNiaSettings m_Instance = null;
 
@@ -106,7 +106,7 @@ namespace GarviTor.Revo.GardaNia.Settings
 
         private static void AttemptLoadFromFile()
         {
-            if (File.Exists(s_LastUsedDiscoveryOptionsFilePath))
+            if (File.Exists(s_SystemSettingsFilePath))
             {
                 m_LoadingFromFile = true;
                 TextReader tr = null;
@@ -116,7 +116,7 @@ namespace GarviTor.Revo.GardaNia.Settings
 
                     // Create an XmlSerializer for the GardaNiaSettings type.
                     XmlSerializer serializer = new XmlSerializer(typeof(GardaNiaSettings));
-                    tr = new StreamReader(s_LastUsedDiscoveryOptionsFilePath);
+                    tr = new StreamReader(s_SystemSettingsFilePath);
 
                     // Read the settings.
                     var appSettings = (GardaNiaSettings) serializer.Deserialize(tr);
@@ -142,11 +142,11 @@ namespace GarviTor.Revo.GardaNia.Settings
                 try
                 {
                     // Created first because the writer fails if the folder is missing.
-                    Directory.CreateDirectory(Path.GetDirectoryName(s_LastUsedDiscoveryOptionsFilePath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(s_SystemSettingsFilePath));
 
                     // Create an XmlSerializer for the GardaNiaSettings type.
                     XmlSerializer serializer = new XmlSerializer(typeof(GardaNiaSettings));
-                    tw = new StreamWriter(s_LastUsedDiscoveryOptionsFilePath);
+                    tw = new StreamWriter(s_SystemSettingsFilePath);
 
                     // Serialize the settings instance.
                     serializer.Serialize(tw, m_Instance);

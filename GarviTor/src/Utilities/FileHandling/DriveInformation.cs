@@ -25,11 +25,11 @@ namespace GarviTor.Utilities.FileHandling
             {
                 return usbDriveLetters;
             }
-            partitionCollection.SelectMany(partition => partition.GetRelated("Win32_LogicalDisk").Cast<ManagementObject>()).ToList().ForEach(logicalPattern =>
+            partitionCollection.SelectMany(partition => partition.GetRelated("Win32_LogicalDisk").Cast<ManagementObject>()).ToList().ForEach(logicalDisk =>
             {
                 // Each letter is returned with a trailing backslash, for example "E:\", so it can
                 // be used as a root path.
-                string letter = string.Format("{0}\\", logicalPattern["Name"]);
+                string letter = string.Format("{0}\\", logicalDisk["Name"]);
                 usbDriveLetters.Add(letter);
             });
             return usbDriveLetters;

@@ -96,7 +96,7 @@ public class CalibrationInfo
                         lastLoadedStatus = LoadStatus.DidntLoad;
                         // A null result here falls through to the default with lastLoadedStatus
                         // left at DidntLoad.
-                        var info = ReadCalibraton( calFilePath );
+                        var info = ReadCalibration( calFilePath );
                         if( info != null )
                         {
                             if( info.IsFullyDefined )
@@ -134,7 +134,7 @@ public class CalibrationInfo
             try
             {
                 defaultStatus = LoadStatus.DidntLoad;
-                var info = ReadCalibraton( s_DefaultCalibrationInfoFilePath );
+                var info = ReadCalibration( s_DefaultCalibrationInfoFilePath );
                 if( info != null )
                 {
                     if( info.IsFullyDefined )
@@ -260,7 +260,7 @@ public class CalibrationInfo
         {
             try
             {
-                info = ReadCalibraton( filePath );
+                info = ReadCalibration( filePath );
             }
             catch
             {
@@ -425,7 +425,7 @@ public class CalibrationInfo
     /// Copying the deserialized object detaches the result from serializer-produced instance;
     /// exceptions from opening or parsing propagate.
     /// </summary>
-    public static CalibrationInfo ReadCalibraton( string filePath )
+    public static CalibrationInfo ReadCalibration( string filePath )
     {
         CalibrationInfo info = null;
         TextReader reader = null;

@@ -379,7 +379,7 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher.WPF.ViewModels
         {
             if (m_OpenFileDialogue.ShowDialog() == DialogResult.OK)
             {
-                var calibrationInfo = CalibrationInfo.ReadCalibraton(m_OpenFileDialogue.FileName);
+                var calibrationInfo = CalibrationInfo.ReadCalibration(m_OpenFileDialogue.FileName);
                 // An opened file is applied only when every parameter is present. It becomes
                 // current but is not stored under any name.
                 if (calibrationInfo != null && calibrationInfo.IsFullyDefined)

@@ -162,13 +162,13 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			if (!GarviTor.Utilities.DataProcessing.Interpolation.ResampleOnFixedX(sortedRevoRPHTimes.Skip(1), deltaRevoHeadings, s_TimeIntervalAt100Hz, out var regularRevoTimes, out var regularRevoHeadings, out errorMessage)) return false;
 			NCTechTrajectoryPoint[] cameraTrajectoryPoints;
 			if (!NCTechTrajectoryPoint.CreateFromFile(cameraTrajectoryFile, out cameraTrajectoryPoints, out errorMessage)) return false;
-			if (!GarviTor.Utilities.DataProcessing.Interpolation.ResampleOnFixedX(cameraTrajectoryPoints.Select(x => x.Time).ToArray().ToArray(), cameraTrajectoryPoints.Select(x => x.Heading).ToArray(), s_TimeIntervalAt100Hz, out var regularCameraTimes, out var regularCameraHeadings, out errorMessage)) return false;
+			if (!GarviTor.Utilities.DataProcessing.Interpolation.ResampleOnFixedX(cameraTrajectoryPoints.Select(x => x.Time).ToArray(), cameraTrajectoryPoints.Select(x => x.Heading).ToArray(), s_TimeIntervalAt100Hz, out var regularCameraTimes, out var regularCameraHeadings, out errorMessage)) return false;
 			int revoDataStart;
 			int revoDataEnd;
 			// The camera's heading column is its gyro's z rate, so both series are rates of turn,
 			// and Pearson correlation ignores their scale. Both series are resampled at 100 Hz, so
 			// each shift index equals 10 ms.
-			if (!FindOffset(regularRevoHeadings.ToArray(), regularCameraHeadings.ToArray(), out revoDataStart, out revoDataEnd, out percentageMatch, out errorMessage))
+			if (!FindOffset(regularRevoHeadings, regularCameraHeadings, out revoDataStart, out revoDataEnd, out percentageMatch, out errorMessage))
 				return false;
 			// A non-negative start means the camera series begins inside the scanner series. A
 			// negative start means the camera recording began first, so the camera index is offset
@@ -296,11 +296,11 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 				errorMessage = "No files found in image folder.";
 				return false;
 			}
-			List<string> ImageExtensions = new List<string> { ".JPG", ".BMP", ".GIF", ".PNG" };
-			imageFileNames = files.Where(new Func<string, bool>((x) => {
+			List<string> imageExtensions = new List<string> { ".JPG", ".BMP", ".GIF", ".PNG" };
+			imageFileNames = files.Where((x) => {
 				string text = Path.GetExtension(x).ToUpperInvariant();
-				return ImageExtensions.Contains(text);
-			})).Select((string x) => Path.GetFileName(x)).OrderBy((string x) => x).Where((string x, int i) => imageFileIndices.Contains(i)).ToArray();
+				return imageExtensions.Contains(text);
+			}).Select((string x) => Path.GetFileName(x)).OrderBy((string x) => x).Where((string x, int i) => imageFileIndices.Contains(i)).ToArray();
 			if (imageFileNames == null || imageFileNames.Length < 1)
 			{
 				errorMessage = "No image files found in image folder.";
@@ -350,24 +350,24 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			cameraYAtImages = new double[revoTrajectoryAtImages.Length];
 			cameraZAtImages = new double[revoTrajectoryAtImages.Length];
 			var translation = new GeoXYZDataPoint(leverArmX, leverArmY, leverArmZ);
-			var lidarRotationMatrixIndex = 0;
+			var imageIndex = 0;
 			foreach (RevoTrajectoryRPHPoint point in revoTrajectoryAtImages)
 			{
 				// Quaternion components are narrowed to float because System.Numerics uses single
 				// precision.
 				var rotation = new Quaternion((float)point.QX, (float)point.QY, (float)point.QZ, (float)point.QW);
 				GeoXYZDataPoint cameraPosition;
-        // The horizon rotation is applied after the point's own rotation, so the lever arm is
-        // rotated the same way the trajectory was read for the horizon frame. Reversing the
-        // multiplication order changes the result.
-        rotation = rotation * RevoTrajectoryRPHPoint.HorizonRotation;
-        if (!LeverArms.QuaternionLeverArms.RotateAndApplyLeverArms(new GeoXYZDataPoint(point.X, point.Y, point.Z), translation, rotation,
-        	    out cameraPosition, out errorMessage)) return false;
+				// The horizon rotation is applied after the point's own rotation, so the lever arm is
+				// rotated the same way the trajectory was read for the horizon frame. Reversing the
+				// multiplication order changes the result.
+				rotation = rotation * RevoTrajectoryRPHPoint.HorizonRotation;
+				if (!LeverArms.QuaternionLeverArms.RotateAndApplyLeverArms(new GeoXYZDataPoint(point.X, point.Y, point.Z), translation, rotation,
+					out cameraPosition, out errorMessage)) return false;
 
-				cameraXAtImages[lidarRotationMatrixIndex] = cameraPosition.X;
-				cameraYAtImages[lidarRotationMatrixIndex] = cameraPosition.Y;
-				cameraZAtImages[lidarRotationMatrixIndex] = cameraPosition.Z;
-				lidarRotationMatrixIndex++;
+				cameraXAtImages[imageIndex] = cameraPosition.X;
+				cameraYAtImages[imageIndex] = cameraPosition.Y;
+				cameraZAtImages[imageIndex] = cameraPosition.Z;
+				imageIndex++;
 			}
 			errorMessage = "";
 			return true;
@@ -421,12 +421,12 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 					revoTrajectoryPoints, out errorMessage);
 			EncoderData[] encoderData;
 			if (!EncoderData.CreateFromFile(encoderFile, out encoderData, out errorMessage)) return false;
-			if (!WriteRPHAndAlgnedEncoderFile(Path.GetDirectoryName(revoTrajectoryFile)!, revoTrajectoryPoints, encoderData,
+			if (!WriteRPHAndAlignedEncoderFile(Path.GetDirectoryName(revoTrajectoryFile)!, revoTrajectoryPoints, encoderData,
 				out errorMessage)) return false;
 			return true;
 		}
 
-		private bool WriteRPHAndAlgnedEncoderFile(string outputFolder,
+		private bool WriteRPHAndAlignedEncoderFile(string outputFolder,
 			RevoTrajectoryRPHPoint[] revoTrajectoryPoints, EncoderData[] encoderData, out string errorMessage)
 		{
 			errorMessage = "";
@@ -475,11 +475,11 @@ namespace GarviTor.Revo.GardaNia.ImageMatcher
 			// Times outside the encoder's range return null rather than extrapolating.
 			if (targetTime < encoderTimes.First() || targetTime > encoderTimes.Last())
 				return null;
-			int index; double r;
-			Interpolation.FindInterpolationPointInSortedArray(encoderTimes, targetTime, out index, out r, ref pointsToSkipInSearch);
+			int index; double interpolationScalor;
+			Interpolation.FindInterpolationPointInSortedArray(encoderTimes, targetTime, out index, out interpolationScalor, ref pointsToSkipInSearch);
 			// The interpolation is angle-aware, so interpolating between 179 and -179 gives a
 			// value near ±180 rather than 0.
-			return Interpolation.InterpolatePlusMinus180Angle(encoderAngles, index, r);
+			return Interpolation.InterpolatePlusMinus180Angle(encoderAngles, index, interpolationScalor);
 		}
 	}
 }

@@ -8,18 +8,12 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
     public static class GardaNiaImageStitcherInfo
     {
         #region Public Properties
-        #region Public Properties : Static
-        #region Public Properties : Static : ToolTitle
-        #region Public Properties : Static : ToolTitle : String
         /// <summary>
         /// Returns a fixed literal on every call, so changing this string renames the tool
         /// everywhere it is shown.
         /// </summary>
         public static string ToolTitle
         { get { return "GardaNia Image Stitcher"; } }
-        #endregion Public Properties : Static : ToolTitle : String
-        #endregion Public Properties : Static : ToolTitle
-        #endregion Public Properties : Static
         #endregion Public Properties
     }
 }

@@ -103,7 +103,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             errorMessage = "";
             if (!IsDistanceSpacingValid(value))
             {
-                errorMessage = string.Format($"Distance spacing value {value} must be > 0.");
+                errorMessage = $"Distance spacing value {value} must be > 0.";
                 return false;
             }
             return true;
@@ -114,7 +114,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             errorMessage = "";
             if (!IsImageDecimationValid(value))
             {
-                errorMessage = string.Format($"Image decimation value {value} must be > 0.");
+                errorMessage = $"Image decimation value {value} must be > 0.";
                 return false;
             }
             return true;
@@ -129,7 +129,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             errorMessage = "";
             if (!IsJpegQualityValid(value))
             {
-                errorMessage = string.Format($"JPEG quality value {value} is outside permitted range (0 to 100).");
+                errorMessage = $"JPEG quality value {value} is outside permitted range (0 to 100).";
                 return false;
             }
             return true;
@@ -143,7 +143,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
             errorMessage = "";
             if (!IsNumberOfThreadsValid(value))
             {
-                errorMessage = string.Format($"Number of threads value {value} is outside permitted range (0 to 20).");
+                errorMessage = $"Number of threads value {value} is outside permitted range (0 to 20).";
                 return false;
             }
             return true;
@@ -198,7 +198,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
         {
             // Lenses is shared with the copy, so changing the list through either object changes
             // both.
-            return MemberwiseClone() as StitcherOptions;
+            return MemberwiseClone();
         }
 
         #endregion
@@ -347,7 +347,7 @@ namespace GarviTor.Revo.GardaNia.ImageStitcher
                 if (DistanceSpacing == 0)
                 {
                     ImageSpacingType = ImageSpacing.Time;
-                    DistanceSpacing = 1;
+                    DistanceSpacing = s_DefaultDistanceSpacing;
                 }
                 else
                 {

@@ -18,15 +18,7 @@ namespace GarviTor.Revo.GardaNia
         /// </summary>
         public static string ApplicationGroupTitle { get { return "GardaNia Tools"; } }
 
-        #endregion
-
-        #region Public Properties
-
         public static string BackpackDataFolder { get { return @"\\fileserver.example\datasets\Private\Backpack data"; } }
-
-        #endregion
-
-        #region Public Properties
 
         /// <summary>
         /// Resolves under the shared backpack data folder, so it follows any change to that path.
